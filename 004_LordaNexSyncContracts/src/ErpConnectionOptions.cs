@@ -1,0 +1,10 @@
+namespace LordaNex.Sync.Contracts;
+
+/// <summary>
+/// Dane przekazywane adapterowi przez polityczkę (resolver) ERP podczas inicjalizacji sesji.
+/// </summary>
+public sealed record ErpConnectionOptions(
+    string DatabaseName,
+    string OperatorName,
+    string Password,
+    string SqlConnectionString);
