@@ -56,12 +56,12 @@ public sealed class EnovaOrderAdapter : IErpOrderAdapter
         };
 
         return new ErpAdapterInfo(
-            ProviderApiVersion: GetAssemblyVersion(typeof(EnovaOrderAdapter).Assembly),
-            ErpProvider: "enova365",
+            AdapterVersion: GetAssemblyVersion(typeof(EnovaOrderAdapter).Assembly),
+            ErpName: "enova365",
             ErpVersion: GetAssemblyVersion(typeof(Session).Assembly),
             DatabaseName: configuration.Connection.DatabaseName,
-            SupportedExtensions: extensions,
-            ProviderProperties: providerProperties
+            Capabilities: extensions,
+            Details: providerProperties
         );
     }
 
@@ -330,17 +330,17 @@ public sealed class EnovaOrderAdapter : IErpOrderAdapter
         var totalGross = document.BruttoCy.Value;
 
         return new OrderResult(
-            ErpOrderId: document.ID,
-            ErpOrderNumber: document.Numer.Pelny.ToString(),
+            Id: document.ID,
+            Number: document.Numer.Pelny.ToString(),
             SaveMode: request.SaveMode,
-            CompanyErpId: customer.Kod,
-            WarehouseErpId: warehouse.Symbol,
-            ExternalOrderNumber: document.Obcy.Numer,
-            ProcessedItemsCount: request.Items.Count,
-            TotalNet: totalNet,
-            TotalVat: totalGross - totalNet,
-            TotalGross: totalGross,
-            HasDiscounts: request.Items.Any(item => item.Discount > 0)
+            CustomerCode: customer.Kod,
+            WarehouseCode: warehouse.Symbol,
+            CustomerReference: document.Obcy.Numer,
+            LineCount: request.Items.Count,
+            Net: totalNet,
+            Vat: totalGross - totalNet,
+            Gross: totalGross,
+            HasDiscount: request.Items.Any(item => item.Discount > 0)
         );
     }
 

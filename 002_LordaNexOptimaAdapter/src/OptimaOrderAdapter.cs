@@ -172,8 +172,11 @@ internal sealed class StaWorker : IDisposable
             Name = "LordaNex Optima COM STA"
         };
         // COM objects of this ERP need a single-threaded apartment, and the state must be set
-        // before Start or it is rejected.
-        _thread.SetApartmentState(ApartmentState.STA);
+        // before Start or it is rejected. Apartments exist only on Windows; elsewhere setting one throws.
+        if (OperatingSystem.IsWindows())
+        {
+            _thread.SetApartmentState(ApartmentState.STA);
+        }
         _thread.Start();
     }
 

@@ -1,10 +1,9 @@
-using LordaNex.Enova.Contracts;
 using LordaNex.Enova.Service.Configuration;
-using LordaNex.Enova.Service.Diagnostics;
-using LordaNex.Enova.Service.Orders;
-using LordaNex.Enova.Service.Rpc;
 using LordaNex.Enova.Service.Runtime;
 using LordaNex.Enova.Service.Sql;
+using LordaNex.Sync.Service.Diagnostics;
+using LordaNex.Sync.Service.Orders;
+using LordaNex.Sync.Service.Rpc;
 
 namespace LordaNex.Enova.Service;
 
@@ -25,6 +24,9 @@ internal static class Program
             var options = CommandLineOptions.Parse(args);
             var settings = ServiceSettings.Load(options.ConfigurationPath);
             var runtimeSettings = settings.ResolveRuntimeSettings();
+            var version = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "unknown";
+            using var sentry = SentryBootstrap.Initialize(
+                settings.Sentry.Dsn, settings.Portal, "enova", version, options.ConfigurationPath, false);
 
             using var adapterLoader = new EnovaAdapterLoader(runtimeSettings.EnovaInstallationPath);
             var adapter = adapterLoader.Load();
@@ -38,7 +40,7 @@ internal static class Program
                 runtimeSettings.SqlConnectionString,
                 runtimeSettings.SqlCommandTimeoutSeconds);
 
-            Console.WriteLine($"Załadowano Enovę {adapterInfo.SonetaBusinessVersion} z '{runtimeSettings.EnovaInstallationPath}'.");
+            Console.WriteLine($"Załadowano Enovę {adapterInfo.ErpVersion} z '{runtimeSettings.EnovaInstallationPath}'.");
             Console.WriteLine($"Baza: {adapterInfo.DatabaseName}; portal WAMP: {settings.Portal}.");
 
             if (options.CheckConfigurationOnly)
@@ -49,8 +51,11 @@ internal static class Program
 
             var orders = new PlaceOrderHandler(adapter, runtimeSettings.EnovaConfiguration);
             var diagnostics = new DiagnosticsHandler(
-                adapterInfo,
+                "LordaNex Enova Sync",
+                version,
+                "Enova path",
                 runtimeSettings.EnovaInstallationPath,
+                adapterInfo,
                 runtimeSettings.LogDirectory,
                 runtimeSettings.LogPrefix);
 

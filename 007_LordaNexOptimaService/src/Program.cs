@@ -64,9 +64,9 @@ internal static class Program
 
             var serviceOptions = new SyncServiceOptions(
                 ServiceName: "LordaNex Optima Sync",
-                Version: version,
-                ErpPathLabel: "Optima path",
-                ErpPath: runtime.InstallationPath,
+                ServiceVersion: version,
+                RuntimeLabel: "Optima path",
+                RuntimePath: runtime.InstallationPath,
                 Portal: settings.Portal,
                 WampServerUrl: settings.Wamp.ServerUrl,
                 ReconnectDelaySeconds: settings.Wamp.ReconnectDelaySeconds,

@@ -1,5 +1,5 @@
 using System;
-using LordaNex.Enova.Contracts;
+using LordaNex.Sync.Contracts;
 
 namespace LordaNex.Enova.Service.Configuration;
 
@@ -9,7 +9,7 @@ namespace LordaNex.Enova.Service.Configuration;
 /// </summary>
 public sealed record RuntimeSettings(
     string EnovaInstallationPath,
-    EnovaAdapterConfiguration EnovaConfiguration,
+    ErpAdapterConfiguration EnovaConfiguration,
     string SqlConnectionString,
     int SqlCommandTimeoutSeconds,
     string LogDirectory,

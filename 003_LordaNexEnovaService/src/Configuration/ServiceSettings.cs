@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using LordaNex.Sync.Contracts;
 
 namespace LordaNex.Enova.Service.Configuration;
 
@@ -59,8 +60,8 @@ public sealed class ServiceSettings
         var installationPath = Path.GetFullPath(Environment.ExpandEnvironmentVariables(Enova.InstallationPath));
         return new RuntimeSettings(
             installationPath,
-            new Contracts.EnovaAdapterConfiguration(
-                new Contracts.EnovaConnectionOptions(Enova.Database, Enova.Operator, enovaPassword),
+            new ErpAdapterConfiguration(
+                new ErpConnectionOptions(Enova.Database, Enova.Operator, enovaPassword, sqlConnection),
                 Enova.DocumentDefinition,
                 Enova.DefaultWarehouseCode,
                 Enova.SaveMode),
@@ -108,6 +109,18 @@ public sealed class ServiceSettings
     public EnovaSettings Enova { get; init; } = new();
     public SqlSettings Sql { get; init; } = new();
     public DiagnosticsSettings Diagnostics { get; init; } = new();
+    public SentrySettings Sentry { get; init; } = new();
+}
+
+public sealed class EnovaSettings
+{
+    public string InstallationPath { get; init; } = string.Empty;
+    public string Database { get; init; } = string.Empty;
+    public string Operator { get; init; } = string.Empty;
+    public string PasswordEnvironmentVariable { get; init; } = "LORDANEX_ENOVA_PASSWORD";
+    public string DocumentDefinition { get; init; } = "ZO";
+    public string? DefaultWarehouseCode { get; init; }
+    public OrderSaveMode SaveMode { get; init; }
 }
 
 public sealed class WampSettings

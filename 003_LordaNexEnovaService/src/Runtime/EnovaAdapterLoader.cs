@@ -1,6 +1,6 @@
 using System.Reflection;
 using System.Runtime.Loader;
-using LordaNex.Enova.Contracts;
+using LordaNex.Sync.Contracts;
 
 namespace LordaNex.Enova.Service.Runtime;
 
@@ -33,17 +33,17 @@ public sealed class EnovaAdapterLoader : IDisposable
             Environment.SetEnvironmentVariable("PATH", $"{_enovaPath}{Path.PathSeparator}{path}");
     }
 
-    public IEnovaOrderAdapter Load()
+    public IErpOrderAdapter Load()
     {
         var assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(_adapterPath);
         var type = assembly.GetExportedTypes()
-            .SingleOrDefault(type => !type.IsAbstract && typeof(IEnovaOrderAdapter).IsAssignableFrom(type));
+            .SingleOrDefault(type => !type.IsAbstract && typeof(IErpOrderAdapter).IsAssignableFrom(type));
 
         if (type is null)
             throw new InvalidOperationException(
-                $"W module '{_adapterPath}' nie znaleziono implementacji {nameof(IEnovaOrderAdapter)}.");
+                $"W module '{_adapterPath}' nie znaleziono implementacji {nameof(IErpOrderAdapter)}.");
 
-        return (IEnovaOrderAdapter)(Activator.CreateInstance(type) ??
+        return (IErpOrderAdapter)(Activator.CreateInstance(type) ??
             throw new InvalidOperationException($"Nie można utworzyć adaptera '{type.FullName}'."));
     }
 

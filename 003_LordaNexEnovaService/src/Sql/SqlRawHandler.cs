@@ -1,7 +1,7 @@
 using System.Data.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using LordaNex.Enova.Service.Rpc;
+using LordaNex.Sync.Service.Rpc;
 
 namespace LordaNex.Enova.Service.Sql;
 
