@@ -64,8 +64,9 @@ public sealed class TdsServer : IDisposable
         sqlite.Open();
         try
         {
-            while (ReadMessage(stream) is var (type, payload))
+            while (ReadMessage(stream) is { } message)
             {
+                var (type, payload) = message;
                 var reply = new Tokens();
                 switch (type)
                 {
@@ -76,7 +77,7 @@ public sealed class TdsServer : IDisposable
                         reply.LoginAck();
                         break;
                     case 0x01:
-                        Execute(sqlite, Encoding.Unicode.GetString(payload, Headers(payload), payload.Length - Headers(payload)), [], reply, Done);
+                        Execute(sqlite, Encoding.Unicode.GetString(payload.AsSpan(Headers(payload))), [], reply, Done);
                         break;
                     case 0x03:
                         ExecuteRpc(sqlite, payload, reply);

@@ -75,7 +75,7 @@ public class OptimaServiceTests(OptimaService service) : IClassFixture<OptimaSer
 
         Assert.Equal(1, code);
         Assert.Equal("eu.lordanex.erp.invalid_order_lines", (string)invalid["error"]!);
-        Assert.Equal(["Pole companyErpId jest wymagane."], invalid["kwargs"]!["errors"]!.ToObject<string[]>());
+        Assert.Equal(["Pole companyErpId jest wymagane."], invalid["kwargs"]!["errors"]!.ToObject<string[]>()!);
         Assert.Equal("eu.lordanex.product_not_found", (string)unknown["error"]!);
         Assert.Equal("NOPE", (string)unknown["kwargs"]!["symbol"]!);
         Assert.Equal("price_brutto", (string)gross["kwargs"]!["requiredField"]!);
@@ -93,7 +93,7 @@ public class OptimaServiceTests(OptimaService service) : IClassFixture<OptimaSer
         Assert.Equal(["T-100", "T-200"], result["recordset"]!.Select(row => (string)row["Kod"]!));
         Assert.Equal(result["recordset"], result["recordsets"]![0]);
         Assert.Equal(JToken.Parse("""{ "type": "Buffer", "data": [1, 2, 255] }"""), result["recordset"]![1]!["Zdjecie"]);
-        Assert.Equal([2], insert["args"]![0]!["rowsAffected"]!.ToObject<int[]>());
+        Assert.Equal([2], insert["args"]![0]!["rowsAffected"]!.ToObject<int[]>()!);
         Assert.Equal(1, code);
         Assert.Equal("eu.lordanex.sql_error", (string)bad["error"]!);
         Assert.Equal(1, (int)bad["kwargs"]!["code"]!);
