@@ -39,6 +39,7 @@ public class SettingsTests
         Assert.Equal("Plik konfiguracji jest pusty.", Assert.Throws<ServiceConfigurationException>(() => OptimaServiceSettings.Load(Write("null"))).Message);
         Assert.StartsWith("Niepoprawny JSON", Assert.Throws<ServiceConfigurationException>(() => OptimaServiceSettings.Load(Write("{ portal: "))).Message);
         Assert.Equal(11, invalid.Message.Split(Environment.NewLine).Length);
+        Assert.Contains("null", Assert.Throws<ServiceConfigurationException>(() => OptimaServiceSettings.Load(Write("""{ "sql": null }"""))).Message);
     }
 
     [Fact]
@@ -51,6 +52,7 @@ public class SettingsTests
         Assert.Equal("Plik konfiguracji jest pusty.", Assert.Throws<ConfigurationException>(() => ServiceSettings.Load(Write("null"))).Message);
         Assert.StartsWith("Niepoprawny JSON", Assert.Throws<ConfigurationException>(() => ServiceSettings.Load(Write("["))).Message);
         Assert.Equal(10, invalid.Message.Split(Environment.NewLine).Length);
+        Assert.Contains("null", Assert.Throws<ConfigurationException>(() => ServiceSettings.Load(Write("""{ "wamp": null }"""))).Message);
         Assert.Contains("TEST_UNSET_PASSWORD", Assert.Throws<ConfigurationException>(settings.ResolveRuntimeSettings).Message);
     }
 

@@ -73,6 +73,8 @@ public sealed class ServiceSettings
 
     private void Validate()
     {
+        if (Wamp is null || Enova is null || Sql is null || Diagnostics is null || Sentry is null)
+            throw new ConfigurationException("Sekcje wamp, enova, sql, diagnostics i sentry nie mogą mieć wartości null.", null);
         // Every problem is collected before throwing, so one exception lists all invalid settings,
         // one per line.
         var errors = new List<string>();

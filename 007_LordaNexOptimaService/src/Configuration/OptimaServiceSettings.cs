@@ -88,6 +88,10 @@ public sealed class OptimaServiceSettings
     /// </summary>
     private void Validate()
     {
+        if (Wamp is null || Optima is null || Sql is null || Sentry is null || Diagnostics is null)
+        {
+            throw new ServiceConfigurationException("Sekcje wamp, optima, sql, sentry i diagnostics nie mogą mieć wartości null.");
+        }
         var errors = new List<string>();
         Require(Portal, "portal", errors);
         Require(Wamp.ServerUrl, "wamp.serverUrl", errors);
