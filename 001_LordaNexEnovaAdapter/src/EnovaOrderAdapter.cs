@@ -39,7 +39,7 @@ public sealed class EnovaOrderAdapter : IErpOrderAdapter
         _database = RegisterDatabase(configuration.Connection);
         _configuration = configuration;
 
-        var extensions = new List<string>
+        var capabilities = new List<string>
         {
             "multi_currency",
             "international_orders",
@@ -48,7 +48,7 @@ public sealed class EnovaOrderAdapter : IErpOrderAdapter
             "Approved"
         };
 
-        var providerProperties = new Dictionary<string, string>(StringComparer.Ordinal)
+        var details = new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["Soneta.Business version"] = GetAssemblyVersion(typeof(Session).Assembly),
             ["Soneta.Handel version"] = GetAssemblyVersion(typeof(HandelModule).Assembly),
@@ -60,8 +60,8 @@ public sealed class EnovaOrderAdapter : IErpOrderAdapter
             ErpName: "enova365",
             ErpVersion: GetAssemblyVersion(typeof(Session).Assembly),
             DatabaseName: configuration.Connection.DatabaseName,
-            Capabilities: extensions,
-            Details: providerProperties
+            Capabilities: capabilities,
+            Details: details
         );
     }
 
@@ -428,7 +428,7 @@ public sealed class EnovaOrderAdapter : IErpOrderAdapter
 
         // Server and credentials are parsed from the connection string, but UseConnectionString
         // tells the database object to use the full string as given.
-        var database = new MsSqlDatabase
+        return new MsSqlDatabase
         {
             Name = connection.DatabaseName,
             Active = true,
@@ -441,8 +441,6 @@ public sealed class EnovaOrderAdapter : IErpOrderAdapter
             UseConnectionString = true,
             ConnectionString = connection.SqlConnectionString
         };
-
-        return database;
     }
 
     private static SqlConnectionSettings ParseSqlConnectionString(string connectionString)

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using LordaNex.Sync.Contracts;
 
 namespace LordaNex.Optima.Adapter;

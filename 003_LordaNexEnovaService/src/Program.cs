@@ -32,10 +32,6 @@ internal static class Program
             var adapter = adapterLoader.Load();
             var adapterInfo = adapter.Initialize(runtimeSettings.EnovaConfiguration);
 
-            var sqlConnection = new System.Data.Common.DbConnectionStringBuilder
-            {
-                ConnectionString = runtimeSettings.SqlConnectionString
-            };
             var sqlHandler = new SqlRawHandler(
                 runtimeSettings.SqlConnectionString,
                 runtimeSettings.SqlCommandTimeoutSeconds);

@@ -1,7 +1,7 @@
 namespace LordaNex.Sync.Contracts;
 
 /// <summary>
-/// Dane przekazywane adapterowi przez polityczkę (resolver) ERP podczas inicjalizacji sesji.
+/// Dane przekazywane adapterowi przez resolver ERP podczas inicjalizacji sesji.
 /// </summary>
 public sealed record ErpConnectionOptions(
     string DatabaseName,

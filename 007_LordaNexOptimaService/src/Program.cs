@@ -1,4 +1,3 @@
-using System.Text.Json;
 using LordaNex.Optima.Adapter;
 using LordaNex.Optima.Service.Configuration;
 using LordaNex.Sync.Contracts;

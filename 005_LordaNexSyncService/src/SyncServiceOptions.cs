@@ -1,14 +1,5 @@
 namespace LordaNex.Sync.Service
 {
-    using LordaNex.Sync.Contracts;
-    using LordaNex.Sync.Service.Diagnostics;
-    using LordaNex.Sync.Service.Orders;
-    using LordaNex.Sync.Service.Rpc;
-    using LordaNex.Sync.Service.Sql;
-    using WampSharp.V2.Rpc;
-
-    #pragma warning disable 219, 162
-
     /// <summary>
     /// Service option definitions.
     /// </summary>
