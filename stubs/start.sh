@@ -8,8 +8,8 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 service=${1:-}
 case $service in
-  optima) output=007_LordaNexOptimaService/bin/Debug/net10.0 program=LordaNex.Optima.Service.dll ;;
-  enova) output=003_LordaNexEnovaService/bin/Debug/net10.0 program=LordaNex.Enova.Service.dll
+  optima) output=LordaNex.Optima.Service/bin/Debug/net10.0 program=LordaNex.Optima.Service.dll ;;
+  enova) output=LordaNex.Enova.Service/bin/Debug/net10.0 program=LordaNex.Enova.Service.dll
     export LORDANEX_ENOVA_PASSWORD=${LORDANEX_ENOVA_PASSWORD-enova-demo}
     export LORDANEX_SQL_CONNECTION_STRING=${LORDANEX_SQL_CONNECTION_STRING-"Server=127.0.0.1,14330;Database=enova;User ID=sa;Password=stand-in;Encrypt=False"} ;;
   *) echo "usage: stubs/start.sh optima|enova [service arguments]" >&2; exit 2 ;;

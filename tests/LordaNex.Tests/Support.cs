@@ -75,7 +75,7 @@ internal static class Stack
     /// </summary>
     public static Process Service(string service, string configuration, string logDirectory, IDictionary<string, string>? environment = null, params string[] arguments)
     {
-        var project = service == "optima" ? "007_LordaNexOptimaService/bin/{0}/net10.0/LordaNex.Optima.Service.dll" : "003_LordaNexEnovaService/bin/{0}/net10.0/LordaNex.Enova.Service.dll";
+        var project = service == "optima" ? "LordaNex.Optima.Service/bin/{0}/net10.0/LordaNex.Optima.Service.dll" : "LordaNex.Enova.Service/bin/{0}/net10.0/LordaNex.Enova.Service.dll";
         var build = typeof(Stack).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()!.Configuration;
         var configurationPath = Path.Combine(logDirectory, service + ".json");
         File.WriteAllText(configurationPath, configuration);
